@@ -1,10 +1,11 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using PirateKingdoms.Launcher.Core;
+using PirateKingdoms.Launcher;
 
 namespace PirateKingdoms.Launcher.UI;
 
