@@ -37,11 +37,11 @@ public sealed class UpdateEngineTests : IDisposable
         Publish("1.0.0", 1); host.Redirect(LatestUrl, ManifestUrl);
         var signed = await engine.Fetch(LatestUrl, default); var release = engine.Verify(signed, true);
         Assert.Equal(("1.0.0", "Notes 1.0.0"), (release.Version, release.ReleaseNotes));
-        var statuses = new List<string>(); await engine.Install(signed, new OnProgress(p => statuses.Add(p.Status)), false, default);
+        var statuses = new List<string>(); var recorder = new OnProgress(p => statuses.Add(p.Status)); await engine.Install(signed, recorder, false, default);
         Assert.Equal("Ready to sail", statuses[^1]);
         var state = engine.Installed()!; Assert.Equal("1.0.0", InstalledVersion());
         foreach (var file in release.Files) Assert.Equal(file.Sha256, await Releases.DigestFile(Path.Combine(engine.Folder(state), file.Path)));
-        statuses.Clear(); await engine.Install(signed, new OnProgress(p => statuses.Add(p.Status)), false, default);
+        statuses.Clear(); await engine.Install(signed, recorder, false, default);
         Assert.Empty(statuses); Assert.Equal(state.Directory, engine.Installed()!.Directory);
         Publish("1.1.0", 2); await engine.Install(await engine.Fetch(LatestUrl, default), null, false, default);
         Assert.Equal("1.1.0", InstalledVersion());
