@@ -20,7 +20,7 @@ public static class SafeArchive
             var full = isDirectory ? raw.TrimEnd('/') : raw;
             Releases.SafeRelative(full);
             const uint posixTypeMask = 0xF000, symlink = 0xA000;
-            bool linkAttribute = (entry.ExternalAttributes & 0x400) != 0 || (((uint)entry.ExternalAttributes >> 16) & posixTypeMask) == symlink;
+            bool linkAttribute = (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0 || (((uint)entry.ExternalAttributes >> 16) & posixTypeMask) == symlink;
             if (linkAttribute) throw new InvalidDataException("Archive links are forbidden.");
             if (full == release.RootDirectory && isDirectory) continue;
             if (!full.StartsWith(release.RootDirectory + "/", StringComparison.Ordinal)) throw new InvalidDataException("Unexpected archive root.");
