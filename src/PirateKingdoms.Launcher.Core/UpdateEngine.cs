@@ -106,13 +106,13 @@ public sealed class UpdateEngine : IDisposable
         await SafeArchive.VerifyDirectory(directory, Verify(state.Signed, false), token);
         if (GameRunning()) throw new IOException("Pirate Kingdoms is already running.");
         var logs = Path.Combine(root, "logs"); Directory.CreateDirectory(logs);
-        var guard = new ProcessStartInfo(Path.Combine(directory, "PirateKingdomsHomes.exe"))
+        var startInfo = new ProcessStartInfo(Path.Combine(directory, "PirateKingdomsHomes.exe"))
         {
             WorkingDirectory = directory, UseShellExecute = false
-        }; foreach (var variable in new[] { "MONO_PATH", "MONO_CFG_DIR", "MONO_ENV_OPTIONS", "MONO_OPTIONS" }) guard.Environment.Remove(variable);
-        guard.ArgumentList.Add("-logFile"); guard.ArgumentList.Add(Path.Combine(logs, "Player.log"));
-        if (diagnostic) { guard.ArgumentList.Add("-pkStartupProbe"); guard.WindowStyle = ProcessWindowStyle.Hidden; }
-        return Process.Start(guard) ?? throw new IOException("Windows did not start the game.");
+        }; foreach (var variable in new[] { "MONO_PATH", "MONO_CFG_DIR", "MONO_ENV_OPTIONS", "MONO_OPTIONS" }) startInfo.Environment.Remove(variable);
+        startInfo.ArgumentList.Add("-logFile"); startInfo.ArgumentList.Add(Path.Combine(logs, "Player.log"));
+        if (diagnostic) { startInfo.ArgumentList.Add("-pkStartupProbe"); startInfo.WindowStyle = ProcessWindowStyle.Hidden; }
+        return Process.Start(startInfo) ?? throw new IOException("Windows did not start the game.");
     }
     public void Dispose() => http.Dispose();
 }
