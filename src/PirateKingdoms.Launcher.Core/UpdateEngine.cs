@@ -1,5 +1,5 @@
 namespace PirateKingdoms.Launcher;
-using System.Diagnostics; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.Json;
+using System.Diagnostics; using System.Net.Http; using System.Text.Json;
 
 public sealed class UpdateEngine : IDisposable
 {
